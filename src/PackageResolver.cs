@@ -1,6 +1,7 @@
 namespace MauiWebRunner.Cli;
 
 using System.Diagnostics;
+using System.Globalization;
 using System.IO.Compression;
 using System.Text.Json;
 
@@ -118,7 +119,8 @@ static class PackageResolver {
         // With no platform given, Android is preferred whenever the project targets it.
         string platform = options.Platform ?? (heads.Any(h => h.Platform == "android") ? "android" : "ios");
         Head? head = heads.Where(h => h.Platform == platform)
-            .OrderByDescending(h => h.Framework, StringComparer.Ordinal).FirstOrDefault();
+            .OrderByDescending(h => h.Framework, StringComparer.Create(CultureInfo.InvariantCulture, CompareOptions.NumericOrdering))
+            .FirstOrDefault();
         return head ?? throw new CliException($"This project has no {platform} target " +
             $"({string.Join(", ", heads.Select(h => h.Framework))}).");
     }
