@@ -36,7 +36,7 @@ sealed class SiteSource
             return new SiteSource(null, root, root);
         }
 
-        if (!Uri.TryCreate(site.EndsWith('/') ? site : site + "/", UriKind.Absolute, out var remote))
+        if (!Uri.TryCreate(site.EndsWith('/') ? site : site + "/", UriKind.Absolute, out var remote) || remote.IsFile)
             throw new CliException($"--site: {site} is neither a folder nor a URL.");
 
         var cacheRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
