@@ -29,8 +29,6 @@ public class ProjectTests {
         string dir = Run.NewFolder();
         File.WriteAllText(Path.Combine(dir, "App.csproj"),
             $"<Project><PropertyGroup><TargetFrameworks>{frameworks}</TargetFrameworks></PropertyGroup></Project>");
-        using var run = new Run(dir, $"--site SITE {args}");
-        Assert.Equal(1, await run.ExitCodeAsync());
-        Assert.Contains(message, run.Errors);
+        await Run.AssertRefusesAsync(dir, $"--site SITE {args}", message);
     }
 }

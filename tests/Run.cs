@@ -44,10 +44,13 @@ sealed class Run : IDisposable {
         throw new TimeoutException("mauiwebrunner printed no address.");
     }
 
-    public async Task<int> ExitCodeAsync() {
+    /// <summary>Runs the program to its end, which must be a refusal: exit code 1 and the message.</summary>
+    public static async Task AssertRefusesAsync(string dir, string args, string message) {
+        using var run = new Run(dir, args);
         using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2));
-        await process.WaitForExitAsync(timeout.Token);
-        return process.ExitCode;
+        await run.process.WaitForExitAsync(timeout.Token);
+        Assert.Equal(1, run.process.ExitCode);
+        Assert.Contains(message, run.Errors);
     }
 
     public static Task<HttpResponseMessage> GetAsync(Uri root, string path) => Http.GetAsync(new Uri(root, path));

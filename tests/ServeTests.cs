@@ -85,8 +85,6 @@ public class ServeTests {
     public async Task RefusesWithItsMessageAndExitCode1(string files, string args, string message) {
         string dir = Run.NewFolder();
         Run.Files(dir, files.Split(' ', StringSplitOptions.RemoveEmptyEntries));
-        using var run = new Run(dir, args);
-        Assert.Equal(1, await run.ExitCodeAsync());
-        Assert.Contains(message, run.Errors);
+        await Run.AssertRefusesAsync(dir, args, message);
     }
 }
