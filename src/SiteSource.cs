@@ -99,8 +99,10 @@ sealed class SiteSource
         var download = _downloads.GetOrAdd(p, path => new Lazy<Task<bool>>(() => DownloadAsync(path, local)));
 
         // a canceled waiter must not abort the shared download for everyone else
-        var ok = await download.Value.WaitAsync(ct);
-        if (!ok) _downloads.TryRemove(p, out _); // let a later request retry
+        var ok = false;
+        try { ok = await download.Value.WaitAsync(ct); }
+        // a missing file, or a download that failed (network error, timeout): let a later request retry
+        finally { if (!ok && download.Value.IsCompleted) _downloads.TryRemove(p, out _); }
         return ok ? local : null;
     }
 

@@ -2,6 +2,10 @@ namespace MauiWebRunner.Cli.Tests;
 
 using System.IO.Compression;
 using System.Net;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 
 /// <summary>Jobs 1, 2, 4 and 5 of shared/JOBS.md: a ready package or an .app folder, served with a site folder or
 /// a deployed site, and the errors that refuse a run.</summary>
@@ -69,6 +73,26 @@ public class ServeTests {
         Uri offlineRoot = (await offline.ServingAsync()).Root;
         Assert.Contains($"Couldn't reach {site}", offline.Errors);
         Assert.Equal(SiteIndex, await Run.BytesAsync(offlineRoot, ""));
+    }
+
+    [Fact]
+    public async Task RetriesADeployedSiteFileWhoseDownloadBrokeOff() {
+        int requests = 0;
+        WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        await using WebApplication deployed = builder.Build();
+        deployed.MapGet("/index.html", (HttpContext context) => {
+            if (Interlocked.Increment(ref requests) == 1) context.Abort(); // the first download breaks off
+            return Results.Bytes(SiteIndex, "text/html");
+        });
+        await deployed.StartAsync();
+        string dir = Run.NewFolder();
+        Run.Files(dir, "app.apk");
+        using var run = new Run(dir, $"app.apk --site {deployed.Urls.First()}");
+        Uri root = (await run.ServingAsync()).Root;
+        Assert.Equal(HttpStatusCode.InternalServerError, (await Run.GetAsync(root, "")).StatusCode);
+        Assert.Equal(SiteIndex, await Run.BytesAsync(root, ""));
     }
 
     [Theory]
