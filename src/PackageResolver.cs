@@ -15,11 +15,8 @@ static class PackageResolver {
         string input = Path.GetFullPath(options.Input);
         string extension = Path.GetExtension(input).ToLowerInvariant();
         // A ready package is returned as is, with no build.
-        if (File.Exists(input))
-            switch (extension) {
-                case ".apk" or ".ipa":
-                    return input;
-            }
+        if (File.Exists(input) && extension is ".apk" or ".ipa")
+            return input;
         if (Directory.Exists(input) && extension == ".app")
             return ZipApp(input);
         // An .aab is rejected here rather than passed to FindProject, which would report it as not
