@@ -80,12 +80,12 @@ sealed class SiteSource
     /// <summary>Local path of the requested site file (downloading it from HTTP sites), null if it doesn't exist.</summary>
     public async Task<string?> GetFileAsync(string requestPath, CancellationToken ct)
     {
-        var p = Uri.UnescapeDataString(requestPath).TrimStart('/');
+        var relative = Uri.UnescapeDataString(requestPath).TrimStart('/');
         // "/" and "docs/" map to "index.html" and "docs/index.html".
-        if (p.Length == 0 || p.EndsWith('/')) p += "index.html";
+        if (relative.Length == 0 || relative.EndsWith('/')) relative += "index.html";
 
         // never serve outside the site root
-        var parts = p.Split('/');
+        var parts = relative.Split('/');
         // An empty segment catches "a//b"; every segment is checked, not just the whole path.
         if (parts.Any(s => s is "" or "." or ".." || s.Contains('\\') || Path.IsPathRooted(s)))
             return null;
@@ -96,13 +96,13 @@ sealed class SiteSource
 
         // Lazy makes DownloadAsync run once per path even if GetOrAdd races and builds two
         // factories. It gets no token, so no single request can cancel it.
-        var download = _downloads.GetOrAdd(p, path => new Lazy<Task<bool>>(() => DownloadAsync(path, local)));
+        var download = _downloads.GetOrAdd(relative, path => new Lazy<Task<bool>>(() => DownloadAsync(path, local)));
 
         // a canceled waiter must not abort the shared download for everyone else
         var ok = false;
         try { ok = await download.Value.WaitAsync(ct); }
         // a missing file, or a download that failed (network error, timeout): let a later request retry
-        finally { if (!ok && download.Value.IsCompleted) _downloads.TryRemove(p, out _); }
+        finally { if (!ok && download.Value.IsCompleted) _downloads.TryRemove(relative, out _); }
         return ok ? local : null;
     }
 
